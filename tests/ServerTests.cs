@@ -94,13 +94,22 @@ namespace Server.Tests
         }
 
         /// <summary>
+        /// Connects a client that registers a room.
+        /// </summary>
+        private GameClient Host(string name, Position? start = null)
+        {
+            var host = new GameClient(port);
+            host.Send(ID.RoomRegisterRequest, Room(name, start));
+            host.Expect(ID.RoomRegisterAccepted);
+            return host;
+        }
+
+        /// <summary>
         /// Registers a room and joins it: returns both players.
         /// </summary>
         private (GameClient, GameClient) StartGame(Position? start = null)
         {
-            var host = new GameClient(port);
-            host.Send(ID.RoomRegisterRequest, Room("Room", start));
-            host.Expect(ID.RoomRegisterAccepted);
+            var host = Host("Room", start);
             var joiner = new GameClient(port);
             joiner.Send(ID.RoomJoinRequest, Room("Room", start));
             joiner.Expect(ID.RoomJoinAccepted);
@@ -194,9 +203,7 @@ namespace Server.Tests
         [Fact]
         public void RoomListRequestGetsRegisteredRooms()
         {
-            var host = new GameClient(port);
-            host.Send(ID.RoomRegisterRequest, Room("Room"));
-            host.Expect(ID.RoomRegisterAccepted);
+            var host = Host("Room");
             var client = new GameClient(port);
             client.Send(ID.RoomListRequest);
             Packet list = client.Receive();
@@ -209,9 +216,7 @@ namespace Server.Tests
         [Fact]
         public void RegisterRejectsTakenNameAndSecondRoom()
         {
-            var host = new GameClient(port);
-            host.Send(ID.RoomRegisterRequest, Room("Room"));
-            host.Expect(ID.RoomRegisterAccepted);
+            var host = Host("Room");
             host.Send(ID.RoomRegisterRequest, Room("Other"));
             host.Expect(
                 ID.RoomRegisterReject, "You are already hosting a room");
@@ -238,9 +243,7 @@ namespace Server.Tests
         [Fact]
         public void JoinNeedsNameAndStartingPosition()
         {
-            var host = new GameClient(port);
-            host.Send(ID.RoomRegisterRequest, Room("Room"));
-            host.Expect(ID.RoomRegisterAccepted);
+            var host = Host("Room");
             var joiner = new GameClient(port);
             joiner.Send(ID.RoomJoinRequest, Room("Nope"));
             joiner.Expect(ID.RoomJoinReject, "Given room does not exist");
@@ -317,10 +320,7 @@ namespace Server.Tests
             var (host, joiner) = StartGame();
             joiner.Client.Close();
             host.Expect(ID.Quit);
-            var other = new GameClient(port);
-            other.Send(ID.RoomRegisterRequest, Room("Other"));
-            other.Expect(ID.RoomRegisterAccepted);
-            other.Client.Close();
+            Host("Other").Client.Close();
             Assert.True(SpinWait.SpinUntil(() =>
             {
                 host.Send(ID.RoomListRequest);
