@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using GameModel.Drawing;
@@ -150,11 +151,14 @@ namespace Server.Tests
         public void GreetsNewClientAndLogsItsPackets()
         {
             var log = new StringWriter();
+            string source;
             TextWriter console = Console.Out;
             Console.SetOut(log);
             try
             {
                 var client = new TcpClient("127.0.0.1", port);
+                var local = (IPEndPoint)client.Client.LocalEndPoint!;
+                source = $":{local.Port}> ";
                 var reader = new StreamReader(client.GetStream());
                 Assert.Equal(
                     "{\"PacketID\":2,\"Message\":null}", reader.ReadLine());
@@ -167,16 +171,19 @@ namespace Server.Tests
                 reader.ReadLine();
                 client.Close();
                 SpinWait.SpinUntil(
-                    () => log.ToString().Contains("Disconnected"), 5000);
+                    () => log.ToString().Contains(source + "Disconnected"),
+                    5000);
             }
             finally
             {
                 Console.SetOut(console);
             }
             string text = log.ToString();
-            Assert.Matches(@"\(\d.+\) \S*127\.0\.0\.1\S*> Connected\.", text);
-            Assert.Contains("> RoomListRequest.", text);
-            Assert.Contains("> Disconnected.", text);
+            Assert.Matches(
+                @"\(\d.+\) \S*127\.0\.0\.1\S*" + source + @"Connected\.",
+                text);
+            Assert.Contains(source + "RoomListRequest.", text);
+            Assert.Contains(source + "Disconnected.", text);
             Assert.DoesNotContain("KeepAlive", text);
         }
 
