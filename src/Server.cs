@@ -169,6 +169,13 @@ namespace Server
             // Finishing
             currentConnectingTasks = connectingTasks.ToArray();
             Task.WaitAll(currentConnectingTasks, /*ms*/ 1000);
+            foreach (Task<TcpClient> connectingTask in connectingTasks)
+            {
+                if (connectingTask.IsCompletedSuccessfully)
+                {
+                    new Player(connectingTask.Result).Close();
+                }
+            }
             Task.WaitAll(listeningTasks.ToArray(), /*ms*/ 1000);
             foreach (Player player in players.ToArray())   // Close any player
                                                            //connections
@@ -417,6 +424,9 @@ namespace Server
                                             lock (host)
                                             {
                                                 player.PlayedGame = game;
+                                                gameRooms.Remove(
+                                                    player.HostedGameRoom);
+                                                player.HostedGameRoom = null;
                                                 host.HostedGameRoom = null;
                                                 host.PlayedGame = game;
 

@@ -251,7 +251,7 @@ namespace Server.Tests
         public void JoinNeedsNameAndStartingPosition()
         {
             var host = Host("Room");
-            var joiner = new GameClient(port);
+            var joiner = Host("Mine");
             joiner.Send(ID.RoomJoinRequest, Room("Nope"));
             joiner.Expect(ID.RoomJoinReject, "Given room does not exist");
             joiner.Send(ID.RoomJoinRequest, Room("Room", Over));
