@@ -9,7 +9,7 @@ namespace Server.Tests
 {
     /// <summary>
     /// A game client talking to the server as clients do: one JSON line
-    /// a packet.
+    /// per packet.
     /// </summary>
     class GameClient
     {

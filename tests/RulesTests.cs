@@ -8,7 +8,7 @@ using Xunit;
 namespace Server.Tests
 {
     /// <summary>
-    /// Tests of the rules that the jobs rest on.
+    /// Tests of the game rules and checks that the server relies on.
     /// </summary>
     public class RulesTests
     {

@@ -12,8 +12,8 @@ using static NetworkClasses.Packet;
 namespace Server.Tests
 {
     /// <summary>
-    /// One test a job of the server, each against a server of its own
-    /// on a free local port, run as Program.Main runs it.
+    /// Tests of what the server does for its clients, each against a
+    /// server of its own on a free local port, run as Program.Main runs it.
     /// </summary>
     public class ServerTests : IDisposable
     {
